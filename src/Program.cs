@@ -16,6 +16,36 @@ using System.Text;
 namespace V2pnSetup
 {
     /// <summary>
+    /// Start of the setup executable: reads the attachment of its own file and copies the engine
+    /// out to the path given as the first argument, or to a new temporary file.
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            Payload payload = Payload.Read(Environment.ProcessPath);
+            if (payload == null)
+            {
+                Console.Error.WriteLine(Text.Broken);
+                return 1;
+            }
+            Console.WriteLine(Text.WindowTitle + " " + payload.Version + " " + payload.Arch);
+            string target = args.Length > 0 ? args[0] : Path.GetTempFileName();
+            try
+            {
+                payload.ExtractEngine(target);
+            }
+            catch (InvalidDataException e)
+            {
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
+            Console.WriteLine(target);
+            return 0;
+        }
+    }
+
+    /// <summary>
     /// Чтение прицепленной памяти установщика.
     ///
     /// В конец setup.exe дописаны движок и текстовая полезная нагрузка,
