@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.Versioning;
 using System.Text;
 using Xunit;
 
@@ -8,7 +9,11 @@ namespace V2pnSetup.Tests
 {
     public class StartTests
     {
+        /// <summary>
+        /// Runs the Unix apphost that the build copies here, so it does not run on Windows.
+        /// </summary>
         [Fact]
+        [UnsupportedOSPlatform("windows")]
         public void PackedExecutableWritesItsEngineAndBareOneIsRefused()
         {
             string setup = Path.Combine(AppContext.BaseDirectory, "V2pnSetup");
