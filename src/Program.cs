@@ -5,7 +5,7 @@
  * details, or null when the file has no usable attachment. ExtractEngine is called on that result
  * afterwards and reopens the file by its stored path. Text supplies every wizard string in Russian
  * or English, choosing on each property read from the Ru flag, and ExtractEngine reports damage
- * with Text.Broken.
+ * with Text.Broken. Program.Main does both on the executable's own file.
  */
 using System;
 using System.Globalization;

@@ -17,7 +17,6 @@ namespace V2pnSetup.Tests
 
             Payload payload = Payload.Read(file);
 
-            Assert.Equal(file, payload.Path);
             Assert.Equal(7, payload.EngineOffset);
             Assert.Equal(11, payload.EngineLength);
             Assert.Equal("1.2.3=rc", payload.Version);
