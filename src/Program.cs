@@ -8,6 +8,7 @@
  * with Text.Broken. Program.Main does both on the executable's own file.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -131,8 +132,7 @@ namespace V2pnSetup
 
                 // Keys match regardless of case, so "Version" and "version" are the same key; a
                 // repeated key keeps its last value.
-                var values = new System.Collections.Generic.Dictionary<string, string>(
-                    StringComparer.OrdinalIgnoreCase);
+                var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Splitting on '\n' alone leaves any '\r' at line ends, which the Trim calls below
                 // remove.
                 foreach (string line in Encoding.UTF8.GetString(payload)
